@@ -1,8 +1,6 @@
 using System;
 using System.Threading;
 using System.Windows.Forms;
-using LORVOTRA.GWANTask;
-using LORVOTRA.DataModel;
 using Vitie5.Common;
 
 namespace LORVOTRA

@@ -1,7 +1,6 @@
 using System.Windows.Forms;
 using System.IO;
 using System.Net.Sockets;
-using LORVOTRA.GWANTask;
 using System.Net;
 
 namespace LORVOTRA

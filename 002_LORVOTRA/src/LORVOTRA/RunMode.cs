@@ -1,0 +1,10 @@
+namespace LORVOTRA
+{
+    public enum RunMode
+    {
+        WindowsForm,
+        WindowsInteract,
+        WindowsTaskSchedule,
+        WindowsService
+    }
+}
