@@ -248,7 +248,8 @@ public class CurlClient
 
     private ProcessStartInfo CreateStartInfo(List<string> args, bool redirectInput)
     {
-        string arguments = string.Join(" ", args.Select(x => x.Length > 0 && x.IndexOfAny(new[] { ' ', '"' }) < 0 ? x : "\"" + x.Replace("\"", "\\\"") + "\""));
+        // 空白、引用符、円記号を含む引数だけを引用符で囲む（Windows でも Mono でも同じ引数に分かれる形）。
+        string arguments = string.Join(" ", args.Select(x => x.Length > 0 && x.IndexOfAny(new[] { ' ', '"', '\\' }) < 0 ? x : "\"" + x.Replace("\"", "\\\"") + "\""));
         LogisTrac.WriteLog("curl " + arguments);
         return new ProcessStartInfo(_curlPath, arguments)
         {

@@ -663,6 +663,7 @@ namespace LORVOTRA
                                 if (Convert.ToString(jobject["c"]) != md)
                                 {
                                     this.UpdateAppState("チェックコードが正しくありません。");
+                                    return;
                                 }
                                 else
                                 {
@@ -692,6 +693,7 @@ namespace LORVOTRA
                             {
                                 this.ErrorMessage = "サーバーに接続できません。";
                                 CloseProcess();
+                                return;
                             }
 
                             CurlClient client = Helper.GetCurlClient();
@@ -873,7 +875,7 @@ namespace LORVOTRA
             {
                 localFileList.Add(new MyFileInfo
                 {
-                    Path = fileInfo.FullName.Replace(saveDir, "").Replace('\\', '/'),
+                    Path = fileInfo.FullName.Replace('\\', '/').Replace(saveDir.Replace('\\', '/'), ""),
                     LastModificationTime = fileInfo.LastWriteTime
                 });
             }
