@@ -97,7 +97,8 @@ namespace VTSERVICE
                 // does nothing while the quiet instance from startup is still running.
                 if (processes.Length == 0)
                 {
-                    Process.Start(filepath, arguments);
+                    // The path is made real first, so that LORVOTRA.exe gets its own folder as its base.
+                    Process.Start(Path.GetFullPath(filepath), arguments);
                 }
             }
             else

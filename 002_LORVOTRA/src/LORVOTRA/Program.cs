@@ -21,7 +21,14 @@ namespace LORVOTRA
             {
                 mode = RunMode.WindowsService;
             }
-            Application.Run(new frmGwan(mode));
+            frmGwan form = new frmGwan(mode);
+            // 先に表示する: /quiet と /service では Shown の中でフォームが閉じることがあり、
+            // Mono の Application.Run はそのあと終わらない。
+            form.Show();
+            if (!form.IsDisposed)
+            {
+                Application.Run(form);
+            }
         }
     }
 }
