@@ -119,6 +119,7 @@ namespace LORVOTRA
             // 
             // txtShares
             // 
+            this.txtShares.AcceptsReturn = true;
             this.txtShares.Location = new System.Drawing.Point(130, 112);
             this.txtShares.Multiline = true;
             this.txtShares.Name = "txtShares";
