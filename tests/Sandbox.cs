@@ -26,12 +26,11 @@ internal sealed class Sandbox : IDisposable
     public string Install => Path.Combine(Root, "install");
     public string Share => Path.Combine(Root, "share");
     public string ServerFiles => Path.Combine(Root, "server");
-    public string Tools => Path.Combine(Root, "tools");
     public StubServer Server;
 
     public Sandbox()
     {
-        foreach (string dir in new[] { Install, Share, ServerFiles, Tools })
+        foreach (string dir in new[] { Install, Share, ServerFiles })
         {
             Directory.CreateDirectory(dir);
         }
@@ -39,9 +38,6 @@ internal sealed class Sandbox : IDisposable
         {
             File.Copy(file, Path.Combine(Install, Path.GetFileName(file)));
         }
-        // shutdown.exe records its arguments beside itself: a copy here keeps the record in the sandbox.
-        File.Copy(Path.Combine(Stubs, "shutdown.exe"), Path.Combine(Tools, "shutdown.exe"));
-        Run("chmod", "+x " + Path.Combine(Tools, "shutdown.exe"));
     }
 
     public void StartServer(string options = "")
@@ -78,7 +74,8 @@ internal sealed class Sandbox : IDisposable
         };
         info.EnvironmentVariables["MONO_IOMAP"] = "all";
         info.EnvironmentVariables["LD_LIBRARY_PATH"] = Path.Combine(Stubs, "kernel32");
-        info.EnvironmentVariables["PATH"] = Tools + ":" + Stubs + ":" + Environment.GetEnvironmentVariable("PATH");
+        info.EnvironmentVariables["PATH"] = Stubs + ":" + Environment.GetEnvironmentVariable("PATH");
+        info.EnvironmentVariables["SHUTDOWN_LOG"] = Path.Combine(Root, "shutdown.log");
         info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Root, "registry");
         return Process.Start(info);
     }
@@ -154,11 +151,11 @@ internal sealed class Sandbox : IDisposable
 
     public void Dispose()
     {
-        Run("pkill", "-f " + Root);
         if (Server != null)
         {
             Server.Dispose();
         }
+        Run("pkill", "-f " + Root);
         Thread.Sleep(300);
         Run("rm", "-rf " + Root);
     }
@@ -218,6 +215,9 @@ internal sealed class StubServer : IDisposable
 
     public void Dispose()
     {
-        try { process.Kill(); } catch (InvalidOperationException) { }
+        if (!process.HasExited)
+        {
+            process.Kill();
+        }
     }
 }
