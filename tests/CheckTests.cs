@@ -79,6 +79,11 @@ public class CheckTests
             box.StartServer("--salt other");
             box.Config();
             Assert.DoesNotContain("ダウンロードを準備", CheckShows(box, "チェックコードが正しくありません。"));
+
+            box.Server.Dispose();
+            box.StartServer("--status ng");
+            box.Config();
+            Assert.DoesNotContain("ダウンロードを準備", CheckShows(box, "サーバーに接続できません。"));
         }
     }
 

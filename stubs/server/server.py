@@ -7,6 +7,7 @@ Answers from the files under --root at each request, with Basic auth (401 otherw
   result.php     prints what the client reported
   anything else  that file's bytes, honouring Range (206) for curl's resume; 404 when missing
 Usage: python3 stubs/server/server.py --root DIR --port N --user U --password P [--delay S]
+       [--salt TEXT] [--status TEXT]   (to try the client's wrong-check-code and bad-status paths)
 """
 import argparse
 import base64
@@ -22,8 +23,8 @@ from xml.sax.saxutils import escape
 SALT = "CHECK_CODE_SALT_PLACEHOLDER"
 
 
-def status_json(delay, salt):
-    status = {"status": "ok", "message": "サーバーに接続しました。", "delay": delay}
+def status_json(state, delay, salt):
+    status = {"status": state, "message": "サーバーに接続しました。", "delay": delay}
     text = "".join(name + str(value) for name, value in status.items()) + salt
     status["c"] = hashlib.md5(text.encode("utf-8")).hexdigest()
     return json.dumps(status, ensure_ascii=False)
@@ -49,7 +50,7 @@ class Handler(BaseHTTPRequestHandler):
         url = urlsplit(self.path)
         name = unquote(url.path).lstrip("/")
         if name == "getstatus.php":
-            return self.reply(200, status_json(ARGS.delay, ARGS.salt).encode("utf-8"), {"Content-Type": "application/json"})
+            return self.reply(200, status_json(ARGS.status, ARGS.delay, ARGS.salt).encode("utf-8"), {"Content-Type": "application/json"})
         if name == "filelist.php":
             return self.reply(200, file_list(ARGS.root).encode("utf-8"), {"Content-Type": "text/html; charset=utf-8"})
         if name == "result.php":
@@ -89,6 +90,7 @@ if __name__ == "__main__":
     parser.add_argument("--password", required=True)
     parser.add_argument("--delay", type=int, default=0)
     parser.add_argument("--salt", default=SALT, help="another salt makes a wrong check code")
+    parser.add_argument("--status", default="ok", help="another status: the client cannot connect")
     ARGS = parser.parse_args()
     print("serving %s on http://127.0.0.1:%d/" % (os.path.abspath(ARGS.root), ARGS.port), flush=True)
     ThreadingHTTPServer(("127.0.0.1", ARGS.port), Handler).serve_forever()
