@@ -54,15 +54,16 @@ internal sealed class Sandbox : IDisposable
         return path;
     }
 
-    public void Config(string server, string account, string extra = "")
+    public string Account => "<appAccount user=\"demo\" password=\"" + General.Encrypto("secret") + "\"/>";
+
+    public void Config(string server, string sections)
     {
-        File.WriteAllText(Path.Combine(Install, "UserConfig.xml"),
-            "<config><server value=\"" + server + "\"/>" + account + "<share value=\"" + Share + "\"/>" + extra + "</config>");
+        File.WriteAllText(Path.Combine(Install, "UserConfig.xml"), "<config><server value=\"" + server + "\"/>" + sections + "</config>");
     }
 
     public void Config(string extra = "")
     {
-        Config(Server.Url, "<appAccount user=\"demo\" password=\"" + General.Encrypto("secret") + "\"/>", extra);
+        Config(Server.Url, Account + "<share value=\"" + Share + "\"/>" + extra);
     }
 
     public Process Start(string program, string arguments, string workingDirectory = null)

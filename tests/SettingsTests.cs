@@ -55,4 +55,26 @@ public class SettingsTests
             box.WaitForLog("アカウント認証に失敗しました。");
         }
     }
+
+    [Fact]
+    public void SettingsChangedOnDiskArePickedUpWithinAMinute()
+    {
+        using (Sandbox box = new Sandbox())
+        {
+            box.StartServer();
+            box.Config();
+            box.Lorvotra();
+            box.WaitForLog("すでに最新になっています。");
+            string copy = Path.Combine(box.Root, "copy1");
+            box.Config("<share1 value=\"" + copy + "\"/>");
+
+            // timer1 reloads UserConfig.xml every 60 s; OK then saves what the dialog was given.
+            Thread.Sleep(62000);
+            box.Click(Sandbox.MainWindow, 666, 98);
+            box.Click("設定", 398, 277);
+            box.WaitForLog("設定を保存しました。");
+
+            Assert.Contains("<share1 value=\"" + copy + "\"", File.ReadAllText(Path.Combine(box.Install, "UserConfig.xml")));
+        }
+    }
 }

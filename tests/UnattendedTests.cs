@@ -14,12 +14,13 @@ public class UnattendedTests
         {
             box.ServerFile("CDIMG/new.txt", "new");
             box.StartServer();
-            box.Config();
+            // No share section: the sync folder falls back to TEMP beside the exe.
+            box.Config(box.Server.Url, box.Account);
             PostUpdate(box);
 
             Assert.True(box.Lorvotra("/quiet").WaitForExit(60000), "/quiet closes by itself");
 
-            Assert.Equal("new", File.ReadAllText(Path.Combine(box.Share, "CDIMG", "new.txt")));
+            Assert.Equal("new", File.ReadAllText(Path.Combine(box.Install, "TEMP", "CDIMG", "new.txt")));
             Assert.Equal("/quiet", File.ReadAllText(Path.Combine(box.Root, "postupdate.txt")).Trim());
             string log = box.Log("D");
             Assert.Contains("/quietモード", log);
