@@ -15,7 +15,7 @@ namespace LORVOTRA
         private static XmlDocument config;
         private static DateTime configWriteTime;
 
-        public static string FilePath
+        private static string FilePath
         {
             get { return Path.Combine(Application.StartupPath, "UserConfig.xml"); }
         }
