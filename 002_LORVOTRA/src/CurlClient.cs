@@ -102,8 +102,12 @@ public class CurlClient
             _session = _runner.StartStreaming(CreateStartInfo(args, false), null, null, delegate (string line)
             {
                 CurlProgressInfo info;
-                if (CurlFailureClassifier.TryClassifyImmediateFailure(line, out immediateCode, out immediateMessage))
+                int code;
+                string message;
+                if (CurlFailureClassifier.TryClassifyImmediateFailure(line, out code, out message))
                 {
+                    immediateCode = code;
+                    immediateMessage = message;
                     CurlProcessRunner.StreamSession current = _session;
                     if (current != null)
                     {
