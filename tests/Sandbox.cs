@@ -83,7 +83,8 @@ internal sealed class Sandbox : IDisposable
 
     public Process Lorvotra(string arguments = "", string workingDirectory = null)
     {
-        return Start("mono", "\"" + Path.Combine(Install, "LORVOTRA.exe") + "\" " + arguments, workingDirectory);
+        // What Mono prints (an exception before the first log line) goes to app.out for WaitForLog's message.
+        return Start("sh", "-c 'exec mono \"" + Path.Combine(Install, "LORVOTRA.exe") + "\" " + arguments + " >> \"" + Path.Combine(Root, "app.out") + "\" 2>&1'", workingDirectory);
     }
 
     /// <summary>The text of the newest LOG/{tag}*.LOG (Windows' LOG and Log are one folder; here IOMAP picks either).</summary>
@@ -110,7 +111,8 @@ internal sealed class Sandbox : IDisposable
             Thread.Sleep(200);
         }
         string log = Log(tag, name);
-        Assert.True(log.Contains(text), "the log lacks \"" + text + "\":\n" + log);
+        string output = File.Exists(Path.Combine(Root, "app.out")) ? File.ReadAllText(Path.Combine(Root, "app.out")) : "";
+        Assert.True(log.Contains(text), "the log lacks \"" + text + "\":\n" + log + "\nLORVOTRA printed:\n" + output);
         return log;
     }
 
