@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -83,8 +84,23 @@ internal sealed class Sandbox : IDisposable
 
     public Process Lorvotra(string arguments = "", string workingDirectory = null)
     {
-        // What Mono prints (an exception before the first log line) goes to app.out for WaitForLog's message.
-        return Start("sh", "-c 'exec mono \"" + Path.Combine(Install, "LORVOTRA.exe") + "\" " + arguments + " >> \"" + Path.Combine(Root, "app.out") + "\" 2>&1'", workingDirectory);
+        string log = (arguments == "/service" ? "S" : "D") + DateTime.Now.ToString("yyyyMM");
+        for (int attempt = 1; ; attempt++)
+        {
+            int starts = Regex.Matches(Log(log), "LORVOTRA START").Count;
+            // What Mono prints (an exception before the first log line) goes to app.out for WaitForLog's message.
+            Process app = Start("sh", "-c 'exec mono \"" + Path.Combine(Install, "LORVOTRA.exe") + "\" " + arguments + " >> \"" + Path.Combine(Root, "app.out") + "\" 2>&1'", workingDirectory);
+            while (Regex.Matches(Log(log), "LORVOTRA START").Count == starts && !app.HasExited)
+            {
+                Thread.Sleep(100);
+            }
+            // Xvfb here now and then refuses Mono's second X connection at start-up ("Could not open
+            // display") before the first log line: such a start is made again.
+            if (Regex.Matches(Log(log), "LORVOTRA START").Count > starts || attempt == 3)
+            {
+                return app;
+            }
+        }
     }
 
     /// <summary>The text of the newest LOG/{tag}*.LOG (Windows' LOG and Log are one folder; here IOMAP picks either).</summary>
