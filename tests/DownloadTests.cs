@@ -90,6 +90,26 @@ public class DownloadTests
     }
 
     [Fact]
+    public void APartAlreadyWholeInTheCacheCountsAsFetched()
+    {
+        using (Sandbox box = new Sandbox())
+        {
+            box.ServerFile("CDIMG/a/one.txt", "one");
+            box.ServerFile("CDIMG/b/two.bin", "two, fetched whole before a run stopped");
+            box.StartServer();
+            box.Config();
+            Directory.CreateDirectory(Path.Combine(box.Share, "CDIMG", ".cache", "b"));
+            File.WriteAllText(Path.Combine(box.Share, "CDIMG", ".cache", "b", "two.bin.download"), "two, fetched whole before a run stopped");
+
+            box.Lorvotra("/quiet");
+
+            box.WaitForLog("更新が完了しました。（2/2 files");
+            Assert.Equal("one", File.ReadAllText(Path.Combine(box.Share, "CDIMG", "a", "one.txt")));
+            Assert.Equal("two, fetched whole before a run stopped", File.ReadAllText(Path.Combine(box.Share, "CDIMG", "b", "two.bin")));
+        }
+    }
+
+    [Fact]
     public void ARefusedConnectionIsRetriedBeforeItFails()
     {
         using (Sandbox box = new Sandbox())

@@ -89,6 +89,11 @@ public class CurlClient
         for (int attempt = 0; ; attempt++)
         {
             long lastReceived = resume && File.Exists(fullPath) ? new FileInfo(fullPath).Length : 0;
+            // 途中のファイルがすでに fileSize に達していれば、-C - はサーバーに 416 を返されるので curl を呼ばない。
+            if (fileSize > 0 && lastReceived >= fileSize)
+            {
+                return;
+            }
             int immediateCode = 0;
             string immediateMessage = null;
             Stopwatch watch = Stopwatch.StartNew();
