@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -42,6 +43,28 @@ public class ServiceTests
 
             box.WaitForLog("LORVOTRA 終了");
             box.WaitForLog("午前2時からLORVOTRA.exeを実行します。", name: "VTSERVICE.LOG", seconds: 30);
+            box.WaitForLog("/serviceモード", "S");
+        }
+    }
+
+    [Fact]
+    public void NightlyStartEndsARunningLorvotraEvenWhenNoTickFallsOnTwoOClock()
+    {
+        using (Sandbox box = new Sandbox())
+        {
+            box.StartServer();
+            box.Config();
+            string lockFile = Register(box);
+            // Mono runs LORVOTRA.exe as "mono-sgen", so a process named LORVOTRA stands for a run still going at 02:00.
+            string running = Path.Combine(box.Root, "LORVOTRA");
+            File.Copy("/bin/sleep", running);
+            Process lorvotra = box.Start(running, "600");
+
+            // The clock runs ten times too fast while the timer keeps real seconds: no tick falls on 02:00:00 itself.
+            box.Start("env", "LD_PRELOAD=/usr/lib/x86_64-linux-gnu/faketime/libfaketime.so.1 FAKETIME_DONT_FAKE_MONOTONIC=1 \"FAKETIME=@2026-12-15 01:59:50 x10\" mono-service -l:" + lockFile + " \"" + Path.Combine(box.Install, "VTSERVICE.exe") + "\"").WaitForExit();
+
+            box.WaitForLog("午前2時からLORVOTRA.exeを実行します。", name: "VTSERVICE.LOG", seconds: 30);
+            Assert.True(lorvotra.WaitForExit(10000), "the running LORVOTRA is ended");
             box.WaitForLog("/serviceモード", "S");
         }
     }

@@ -22,6 +22,7 @@ namespace VTSERVICE
         private int iSecond;
 
         private string logPath;
+        private DateTime lastSignalTime;
         private System.Timers.Timer timer;
         private IContainer components;
 
@@ -60,8 +61,9 @@ namespace VTSERVICE
             Log("プログラムの場所:" + GetWindowsServiceInstallPath("LORVOTRA"));
 
             Log("起動タイマー");
-            // Ticks every 1000 ms; the handler needs an exact second match, so a tick that slips
-            // past 02:00:00 skips that day's launch.
+            // Ticks every 1000 ms; the handler launches on the first tick at or past 02:00:00, so a
+            // tick that slips past that second still launches, and only once.
+            lastSignalTime = DateTime.Now;
             timer = new System.Timers.Timer(1000);
             timer.Elapsed += Timer_Click;
             timer.AutoReset = true;
@@ -73,14 +75,17 @@ namespace VTSERVICE
 
         private void Timer_Click(object sender, ElapsedEventArgs e)
         {
-            int iH = e.SignalTime.Hour,
-                iM = e.SignalTime.Minute,
-                iS = e.SignalTime.Second;
+            var startTime = e.SignalTime.Date + new TimeSpan(iHour, iMinute, iSecond);
+            var previousSignalTime = lastSignalTime;
+            lastSignalTime = e.SignalTime;
 
-            // SignalTime is local time, so this matches 02:00:00 on the local clock.
-            if (iH == iHour && iM == iMinute && iS == iSecond)
+            // SignalTime is local time, so this is the tick that reaches 02:00:00 on the local clock.
+            if (previousSignalTime < startTime && e.SignalTime >= startTime)
             {
                 Log("午前2時からLORVOTRA.exeを実行します。");
+                // A LORVOTRA still running (such as the quiet run of the start) is ended, so the
+                // daily start in service mode is not skipped.
+                KillLgwan();
                 System.Threading.Thread.Sleep(200);
                 SartApp("/service");
             }
@@ -93,8 +98,8 @@ namespace VTSERVICE
             {
                 Log("プログラムコマンドを起動" + filepath + " " + arguments);
                 var processes = Process.GetProcessesByName("LORVOTRA");
-                // Launches only when no LORVOTRA process exists, so the nightly "/service" start
-                // does nothing while the quiet instance from startup is still running.
+                // Launches only when no LORVOTRA process exists; the nightly start ends a running
+                // one first.
                 if (processes.Length == 0)
                 {
                     // The path is made real first, so that LORVOTRA.exe gets its own folder as its base.
@@ -111,6 +116,18 @@ namespace VTSERVICE
         {
             Log("サービス終了");
             timer.Enabled = false;
+        }
+
+        protected override void OnPause()
+        {
+            timer.Enabled = false;
+        }
+
+        protected override void OnContinue()
+        {
+            // A 02:00:00 passed while paused is not made up for on resume.
+            lastSignalTime = DateTime.Now;
+            timer.Enabled = true;
         }
 
         private void KillLgwan()
@@ -153,6 +170,7 @@ namespace VTSERVICE
                 // ImagePath may be quoted and may carry arguments; only the quotes are removed
                 // before the directory is taken.
                 appPath = Convert.ToString(rk.GetValue("ImagePath"));
+                rk.Close();
             }
 
             appPath = appPath.Replace("\"", String.Empty); //引用符（"）をトリム
