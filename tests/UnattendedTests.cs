@@ -36,7 +36,8 @@ public class UnattendedTests
             box.ServerFile("CDIMG/new.txt", "new");
             box.StartServer("--delay 2");
             box.Config("<shutDown value=\"1\"/>");
-            PostUpdate(box);
+            // A batch that takes its time has ended before the shutdown.
+            PostUpdate(box, "sleep 2\n");
 
             box.Lorvotra("/service");
 
@@ -121,10 +122,10 @@ public class UnattendedTests
         }
     }
 
-    private static void PostUpdate(Sandbox box)
+    private static void PostUpdate(Sandbox box, string first = "")
     {
         string bat = Path.Combine(box.Install, "PostUpdate.BAT");
-        File.WriteAllText(bat, "#!/bin/sh\necho \"$@\" > " + Path.Combine(box.Root, "postupdate.txt") + "\n");
+        File.WriteAllText(bat, "#!/bin/sh\n" + first + "echo \"$@\" > " + Path.Combine(box.Root, "postupdate.txt") + "\n");
         Sandbox.Run("chmod", "+x " + bat);
     }
 }

@@ -354,7 +354,12 @@ namespace LORVOTRA
                 else
                 {
                     LogisTrac.WriteLog("PostUpdate.BATを起動します。");
-                    Process.Start(text);
+                    Process process = Process.Start(text);
+                    // Before a shutdown after a /service update the batch is waited for, so the shutdown does not cut it off.
+                    if (Constants.Model == RunMode.WindowsService && this.IsShutdown())
+                    {
+                        process.WaitForExit();
+                    }
                 }
             }
             LogisTrac.WriteLog("PostUpdate.BATが終了しました。");
