@@ -22,8 +22,8 @@ public class LogisTrac
         {
             try
             {
-                // 初始化或按月切换当前日志文件路径
-                if (CurrentLogFilePath != GetLogFilePath(now))
+                // 初始化或按月切换当前日志文件路径；日志文件不存在时（目录创建失败或被删除）也重新创建目录
+                if (CurrentLogFilePath != GetLogFilePath(now) || !File.Exists(CurrentLogFilePath))
                 {
                     CurrentLogFilePath = GetLogFilePath(now);
 

@@ -6,16 +6,18 @@ public class MD5Util
 {
     public static string GetMD5(string encypStr,string charset="utf-8")
     {
-        MD5CryptoServiceProvider m5 = new MD5CryptoServiceProvider();
-        byte[] inputBye;
-        try
+        using (MD5CryptoServiceProvider m5 = new MD5CryptoServiceProvider())
         {
-            inputBye = Encoding.GetEncoding(charset).GetBytes(encypStr);
+            byte[] inputBye;
+            try
+            {
+                inputBye = Encoding.GetEncoding(charset).GetBytes(encypStr);
+            }
+            catch (Exception)
+            {
+                inputBye = Encoding.UTF8.GetBytes(encypStr);
+            }
+            return BitConverter.ToString(m5.ComputeHash(inputBye)).Replace("-", "").ToUpper();
         }
-        catch (Exception)
-        {
-            inputBye = Encoding.UTF8.GetBytes(encypStr);
-        }
-        return BitConverter.ToString(m5.ComputeHash(inputBye)).Replace("-", "").ToUpper();
     }
 }

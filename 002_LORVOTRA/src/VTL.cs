@@ -54,7 +54,8 @@ public class IniHelpler
 
     public void ClearAllSection()
     {
-        this.Write(null, null, null);
+        // A null section only flushes the profile cache, so the file itself is emptied.
+        File.WriteAllText(this.Path, string.Empty);
     }
 
     public void ClearSection(string Section)
@@ -127,7 +128,7 @@ public class NFKHelper
 
     private static void Get45or451FromRegistry()
     {
-        using (RegistryKey registryKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "").OpenSubKey("SOFTWARE\\Microsoft\\NET Framework Setup\\NDP\\v4\\Full\\"))
+        using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\NET Framework Setup\\NDP\\v4\\Full\\"))
         {
             if (registryKey != null && registryKey.GetValue("Release") != null)
             {
@@ -161,33 +162,37 @@ public class NFKHelper
 
     private static void GetVersionFromRegistry()
     {
-        using (RegistryKey registryKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "").OpenSubKey("SOFTWARE\\Microsoft\\NET Framework Setup\\NDP\\"))
+        using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\NET Framework Setup\\NDP\\"))
         {
             foreach (string str in registryKey.GetSubKeyNames())
             {
                 if (str.StartsWith("v"))
                 {
-                    RegistryKey registryKey2 = registryKey.OpenSubKey(str);
-                    string text = (string)registryKey2.GetValue("Version", "");
-                    string text2 = registryKey2.GetValue("SP", "").ToString();
-                    string text3 = registryKey2.GetValue("Install", "").ToString();
-                    // The leading "v" is stripped, so "v2.0.50727" becomes "2.0.50727".
-                    NFKVersions.Add(text.Replace("v", ""));
-                    // Keys without their own Version value (for example v4) keep versions in
-                    // subkeys. Those subkeys are read one level down, and an empty Version is
-                    // added as "".
-                    if (text == "")
+                    using (RegistryKey registryKey2 = registryKey.OpenSubKey(str))
                     {
-                        foreach (string text4 in registryKey2.GetSubKeyNames())
+                        string text = (string)registryKey2.GetValue("Version", "");
+                        string text2 = registryKey2.GetValue("SP", "").ToString();
+                        string text3 = registryKey2.GetValue("Install", "").ToString();
+                        // The leading "v" is stripped, so "v2.0.50727" becomes "2.0.50727".
+                        NFKVersions.Add(text.Replace("v", ""));
+                        // Keys without their own Version value (for example v4) keep versions in
+                        // subkeys. Those subkeys are read one level down, and an empty Version is
+                        // added as "".
+                        if (text == "")
                         {
-                            RegistryKey registryKey3 = registryKey2.OpenSubKey(text4);
-                            string text5 = (string)registryKey3.GetValue("Version", "");
-                            if (text5 != "")
+                            foreach (string text4 in registryKey2.GetSubKeyNames())
                             {
-                                string text6 = registryKey3.GetValue("SP", "").ToString();
+                                using (RegistryKey registryKey3 = registryKey2.OpenSubKey(text4))
+                                {
+                                    string text5 = (string)registryKey3.GetValue("Version", "");
+                                    if (text5 != "")
+                                    {
+                                        string text6 = registryKey3.GetValue("SP", "").ToString();
+                                    }
+                                    string text7 = registryKey3.GetValue("Install", "").ToString();
+                                    NFKVersions.Add(text5.Replace("v", ""));
+                                }
                             }
-                            string text7 = registryKey3.GetValue("Install", "").ToString();
-                            NFKVersions.Add(text5.Replace("v", ""));
                         }
                     }
                 }
@@ -293,11 +298,23 @@ internal sealed class CurlProcessRunner
 						exitAction(num);
 					}
 				}
+				catch
+				{
+					// A failed wait (the process already released by Dispose) or a throwing exit
+					// callback ends here, not in an unhandled exception that ends the program.
+				}
 				finally
 				{
 					// Signalled on every path out of the waiter. Callers blocked in WaitOne
-					// therefore never hang on a callback failure.
-					_completed.Set();
+					// therefore never hang on a callback failure. The event may already be closed
+					// by Dispose.
+					try
+					{
+						_completed.Set();
+					}
+					catch
+					{
+					}
 				}
 			});
 			_waiterThread.IsBackground = true;
@@ -409,8 +426,9 @@ internal sealed class CurlProcessRunner
 		{
 			logState("reader-threads-joined", "exitCode=" + exitCode);
 		}
-		// Read failures are rethrown only after both readers have joined. Stdout's exception takes
-		// precedence when both streams failed.
+		process.Dispose();
+		// Read failures are rethrown only after both readers have joined and the process is released.
+		// Stdout's exception takes precedence when both streams failed.
 		if (result.StdoutReadException != null)
 		{
 			if (logState != null)
@@ -427,7 +445,6 @@ internal sealed class CurlProcessRunner
 			}
 			throw result.StderrReadException;
 		}
-		process.Dispose();
 		return result;
 	}
 

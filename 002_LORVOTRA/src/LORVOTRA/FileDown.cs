@@ -609,6 +609,8 @@ namespace LORVOTRA
             }
             catch (Exception ex)
             {
+                // A failed copy is passed on, so the caller does not take a partial copy for a whole one.
+                throw;
             }
         }
 
