@@ -19,10 +19,10 @@ using System.Xml.Serialization;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 
-#region 辅助类IniHelpler
-public class IniHelpler
+#region 辅助类IniHelper
+public class IniHelper
 {
-    private const int BUFFEER_SIZE = 2048;
+    private const int BUFFER_SIZE = 2048;
 
     [DllImport("kernel32", EntryPoint = "WritePrivateProfileString")]
     private static extern long WritePrivateProfileString(byte[] section, byte[] key, byte[] val, string filePath);
@@ -32,7 +32,7 @@ public class IniHelpler
 
     public string Path { get; set; }
 
-    public IniHelpler(string IniPath)
+    public IniHelper(string IniPath)
     {
         this.Path = IniPath;
     }
@@ -44,11 +44,11 @@ public class IniHelpler
 
     public string Read(string Section, string Key)
     {
-        byte[] buffer = new byte[BUFFEER_SIZE];
+        byte[] buffer = new byte[BUFFER_SIZE];
         // Returns the count of bytes copied, excluding the terminator. Values longer than
-        // BUFFEER_SIZE - 1 bytes are truncated. The bytes are decoded as UTF-8, which matches how
+        // BUFFER_SIZE - 1 bytes are truncated. The bytes are decoded as UTF-8, which matches how
         // Write encodes them.
-        int num = GetPrivateProfileString(GetBytes(Section), GetBytes(Key), GetBytes(""), buffer, BUFFEER_SIZE, this.Path);
+        int num = GetPrivateProfileString(GetBytes(Section), GetBytes(Key), GetBytes(""), buffer, BUFFER_SIZE, this.Path);
         return Encoding.UTF8.GetString(buffer, 0, num).Trim();
     }
 
@@ -109,7 +109,7 @@ public class NFKHelper
 {
     static System.Collections.Generic.List<string> NFKVersions = new System.Collections.Generic.List<string>();
 
-    public static string GetNewestVserion()
+    public static string GetNewestVersion()
     {
         // The list is static and shared, so it is cleared on each call to avoid stale entries from
         // earlier calls.
@@ -164,33 +164,26 @@ public class NFKHelper
     {
         using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\NET Framework Setup\\NDP\\"))
         {
-            foreach (string str in registryKey.GetSubKeyNames())
+            foreach (string keyName in registryKey.GetSubKeyNames())
             {
-                if (str.StartsWith("v"))
+                if (keyName.StartsWith("v"))
                 {
-                    using (RegistryKey registryKey2 = registryKey.OpenSubKey(str))
+                    using (RegistryKey registryKey2 = registryKey.OpenSubKey(keyName))
                     {
-                        string text = (string)registryKey2.GetValue("Version", "");
-                        string text2 = registryKey2.GetValue("SP", "").ToString();
-                        string text3 = registryKey2.GetValue("Install", "").ToString();
+                        string version = (string)registryKey2.GetValue("Version", "");
                         // The leading "v" is stripped, so "v2.0.50727" becomes "2.0.50727".
-                        NFKVersions.Add(text.Replace("v", ""));
+                        NFKVersions.Add(version.Replace("v", ""));
                         // Keys without their own Version value (for example v4) keep versions in
                         // subkeys. Those subkeys are read one level down, and an empty Version is
                         // added as "".
-                        if (text == "")
+                        if (version == "")
                         {
-                            foreach (string text4 in registryKey2.GetSubKeyNames())
+                            foreach (string subKeyName in registryKey2.GetSubKeyNames())
                             {
-                                using (RegistryKey registryKey3 = registryKey2.OpenSubKey(text4))
+                                using (RegistryKey registryKey3 = registryKey2.OpenSubKey(subKeyName))
                                 {
-                                    string text5 = (string)registryKey3.GetValue("Version", "");
-                                    if (text5 != "")
-                                    {
-                                        string text6 = registryKey3.GetValue("SP", "").ToString();
-                                    }
-                                    string text7 = registryKey3.GetValue("Install", "").ToString();
-                                    NFKVersions.Add(text5.Replace("v", ""));
+                                    string subVersion = (string)registryKey3.GetValue("Version", "");
+                                    NFKVersions.Add(subVersion.Replace("v", ""));
                                 }
                             }
                         }
@@ -290,12 +283,14 @@ internal sealed class CurlProcessRunner
 			{
 				try
 				{
-					int num = CurlProcessRunner.WaitForProcessAndReaders(_process, _stdoutReaderThread, _stderrReaderThread);
-					_result.ExitCode = num;
+					// Waits for the process to exit, and then for both readers. That way exitAction runs
+					// only after every output line has gone to the line callbacks.
+					int exitCode = CurlProcessRunner.WaitForProcessAndReaders(_process, _stdoutReaderThread, _stderrReaderThread);
+					_result.ExitCode = exitCode;
 					Action<int> exitAction = _exitAction;
 					if (exitAction != null)
 					{
-						exitAction(num);
+						exitAction(exitCode);
 					}
 				}
 				catch
@@ -570,14 +565,14 @@ internal sealed class CurlProcessRunner
 				{
 					return;
 				}
-				string text;
+				string line;
 				// Any read failure silently ends the loop. Lines already delivered remain, and no
 				// exception is recorded for the streaming path.
-				while ((text = reader.ReadLine()) != null)
+				while ((line = reader.ReadLine()) != null)
 				{
 					if (lineAction != null)
 					{
-						lineAction(text);
+						lineAction(line);
 					}
 				}
 			}
@@ -596,17 +591,17 @@ internal sealed class CurlProcessRunner
 		{
 			try
 			{
-				byte[] obj = ReadAllBytes(stream);
+				byte[] bytes = ReadAllBytes(stream);
 				if (bytesAction != null)
 				{
-					bytesAction(obj);
+					bytesAction(bytes);
 				}
 			}
-			catch (Exception obj2)
+			catch (Exception ex)
 			{
 				if (exceptionAction != null)
 				{
-					exceptionAction(obj2);
+					exceptionAction(ex);
 				}
 			}
 		})
@@ -633,12 +628,12 @@ internal sealed class CurlProcessRunner
 		}
 		// Line endings are normalised to '\n' and empty lines dropped. Example: "a\r\nb\r\n\r\n"
 		// gives ["a","b"] and returns "b".
-		string[] array = text.Replace("\r\n", "\n").Replace('\r', '\n').Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
-		if (array.Length == 0)
+		string[] lines = text.Replace("\r\n", "\n").Replace('\r', '\n').Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+		if (lines.Length == 0)
 		{
 			return "";
 		}
-		return array[array.Length - 1].Trim();
+		return lines[lines.Length - 1].Trim();
 	}
 
 	private static byte[] ReadAllBytes(Stream stream)
@@ -649,11 +644,11 @@ internal sealed class CurlProcessRunner
 		}
 		using (MemoryStream memoryStream = new MemoryStream())
 		{
-			byte[] array = new byte[8192];
+			byte[] buffer = new byte[8192];
 			int count;
-			while ((count = stream.Read(array, 0, array.Length)) > 0)
+			while ((count = stream.Read(buffer, 0, buffer.Length)) > 0)
 			{
-				memoryStream.Write(array, 0, count);
+				memoryStream.Write(buffer, 0, count);
 			}
 			return memoryStream.ToArray();
 		}
@@ -677,21 +672,21 @@ internal static class CurlFailureClassifier
 		{
 			return false;
 		}
-		string text = curlMessage.Trim();
+		string message = curlMessage.Trim();
 		// Local file and permission messages count as exit 23 even without a "curl: (N)" prefix.
-		if (IsFatalLocalIoMessage(text.ToLowerInvariant()))
+		if (IsFatalLocalIoMessage(message.ToLowerInvariant()))
 		{
 			exitCode = 23;
-			failureMessage = text;
+			failureMessage = message;
 			return true;
 		}
-		int num;
-		string text2;
+		int errorCode;
+		string errorMessage;
 		// Requires a parsed "curl: (N)" line. Free text with a status number alone is not enough.
-		if (TryParseCurlErrorLine(text, out num, out text2) && IsImmediateCurlFailure(text, num))
+		if (TryParseCurlErrorLine(message, out errorCode, out errorMessage) && IsImmediateCurlFailure(message, errorCode))
 		{
-			exitCode = num;
-			failureMessage = text;
+			exitCode = errorCode;
+			failureMessage = message;
 			return true;
 		}
 		return false;
@@ -767,9 +762,6 @@ internal static class CurlFailureClassifier
 		}
 		if (!string.IsNullOrWhiteSpace(executionResult.LastStderrLine))
 		{
-			// Waits for the process to exit, and then for both readers. That way exitAction runs
-			// only after every output line has gone to the line callbacks. Set in finally so
-			// WaitOne returns even if exitAction throws.
 			return executionResult.LastStderrLine.Trim();
 		}
 		if (!string.IsNullOrWhiteSpace(executionResult.StderrText))
@@ -794,29 +786,29 @@ internal static class CurlFailureClassifier
 		// Matched case-insensitively anywhere in the line. Example: "curl: (22) The requested URL
 		// returned error: 404" gives errorCode 22 and errorMessage "The requested URL returned
 		// error: 404".
-		int num = line.IndexOf("curl: (", StringComparison.OrdinalIgnoreCase);
-		if (num < 0)
+		int prefixIndex = line.IndexOf("curl: (", StringComparison.OrdinalIgnoreCase);
+		if (prefixIndex < 0)
 		{
 			return false;
 		}
-		int num2 = num + "curl: (".Length;
-		int num3 = num2;
-		while (num3 < line.Length && char.IsDigit(line[num3]))
+		int digitsStart = prefixIndex + "curl: (".Length;
+		int digitsEnd = digitsStart;
+		while (digitsEnd < line.Length && char.IsDigit(line[digitsEnd]))
 		{
-			num3++;
+			digitsEnd++;
 		}
 		// Fails when no digits follow "(", when the line ends after the digits, or when the next
 		// character is not ')'.
-		if (num3 == num2 || num3 >= line.Length || line[num3] != ')')
+		if (digitsEnd == digitsStart || digitsEnd >= line.Length || line[digitsEnd] != ')')
 		{
 			return false;
 		}
-		if (!int.TryParse(line.Substring(num2, num3 - num2), out errorCode))
+		if (!int.TryParse(line.Substring(digitsStart, digitsEnd - digitsStart), out errorCode))
 		{
 			return false;
 		}
-		int num4 = num3 + 1;
-		errorMessage = ((num4 < line.Length) ? line.Substring(num4).Trim() : "");
+		int messageStart = digitsEnd + 1;
+		errorMessage = ((messageStart < line.Length) ? line.Substring(messageStart).Trim() : "");
 		return true;
 	}
 

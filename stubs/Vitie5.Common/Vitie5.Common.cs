@@ -8,7 +8,7 @@ namespace Vitie5.Common
     {
         public static string ReadValue(string path, string section, string key)
         {
-            return new IniHelpler(path).Read(section, key);
+            return new IniHelper(path).Read(section, key);
         }
     }
 
