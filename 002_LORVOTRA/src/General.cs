@@ -12,14 +12,12 @@ class General
     private static readonly string CrypticString = "REPLACE_WITH_YOUR_32_CHAR_SECRET";
     public static string GetVer(string path = "",string key="VITIE5")
     {
-        string retStr = string.Empty;
         if (path=="")
         {
             path = Application.StartupPath + @"\VER.INI";  // 获取INI文件路径
         }
         if (!File.Exists(path)) { return ""; }
-        retStr = Vitie5.Common.NativeClass.ReadValue(path, "VER", key);
-        return retStr;
+        return NativeClass.ReadValue(path, "VER", key);
     }
 
     public static string GetTempPath()
@@ -81,9 +79,9 @@ class General
         try
         {
             InitRijndael(crypticString);
-            Byte[] bKey = Encoding.Unicode.GetBytes(Source);
+            Byte[] bIn = Encoding.Unicode.GetBytes(Source);
             ICryptoTransform encryptor = rjd.CreateEncryptor();
-            byte[] bOut = encryptor.TransformFinalBlock(bKey, 0, bKey.Length);
+            byte[] bOut = encryptor.TransformFinalBlock(bIn, 0, bIn.Length);
             encryptor.Dispose();
             return Convert.ToBase64String(bOut);
         }catch

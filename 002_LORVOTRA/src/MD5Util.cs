@@ -4,20 +4,20 @@ using System.Security.Cryptography;
 
 public class MD5Util
 {
-    public static string GetMD5(string encypStr,string charset="utf-8")
+    public static string GetMD5(string text,string charset="utf-8")
     {
-        using (MD5CryptoServiceProvider m5 = new MD5CryptoServiceProvider())
+        using (MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider())
         {
-            byte[] inputBye;
+            byte[] inputBytes;
             try
             {
-                inputBye = Encoding.GetEncoding(charset).GetBytes(encypStr);
+                inputBytes = Encoding.GetEncoding(charset).GetBytes(text);
             }
             catch (Exception)
             {
-                inputBye = Encoding.UTF8.GetBytes(encypStr);
+                inputBytes = Encoding.UTF8.GetBytes(text);
             }
-            return BitConverter.ToString(m5.ComputeHash(inputBye)).Replace("-", "").ToUpper();
+            return BitConverter.ToString(md5.ComputeHash(inputBytes)).Replace("-", "").ToUpper();
         }
     }
 }
