@@ -6,7 +6,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
 
-/// <summary>Job 3: 更新 downloads through curl (FileDown, CurlClient), and the rules it rests on.</summary>
+/// <summary>更新 downloads through curl (FileDown, CurlClient), and the rules it rests on.</summary>
 public class DownloadTests
 {
     [Fact]
@@ -83,7 +83,7 @@ public class DownloadTests
 
             Assert.Equal("", error);
             Assert.Equal(new byte[50000].Concat(data.Skip(50000)), File.ReadAllBytes(saveFile));
-            Assert.Equal(data.Length - 50000, progress.Sum(x => x.ThisTiemReceivedBytes));
+            Assert.Equal(data.Length - 50000, progress.Sum(x => x.ThisTimeReceivedBytes));
             Assert.Equal(100, progress.Last().HandingProgress);
             Assert.Contains("\"GET /CDIMG/data.bin HTTP/1.1\" 206", box.Server.Text);
         }

@@ -133,7 +133,7 @@ public class CurlClient
                         TimeSpent = watch.Elapsed,
                         HandingProgress = fileSize > 0 ? (int)(received * 100 / fileSize) : info.Progress,
                         ReceivedBytes = received,
-                        ThisTiemReceivedBytes = received - lastReceived,
+                        ThisTimeReceivedBytes = received - lastReceived,
                         SpeedBytesPerSecond = speed
                     });
                     lastReceived = received;

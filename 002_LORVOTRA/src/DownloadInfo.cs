@@ -12,6 +12,6 @@ public class DownloadInfo
     public TimeSpan TimeSpent { get; set; }
     public int HandingProgress { get; set; } // 进度 %
     public long ReceivedBytes { get; set; }   // 已接收字节数
-    public long ThisTiemReceivedBytes { get; set; }   //本次下载的字节数
+    public long ThisTimeReceivedBytes { get; set; }   //本次下载的字节数
     public long SpeedBytesPerSecond { get; set; } // 下载速度 bytes/sec
 }

@@ -29,7 +29,7 @@ namespace LORVOTRA
         private const double TinyRemainingBytesThreshold = 256 * 1024;
 
         private static Semaphore sema = new Semaphore(1, 1);
-        private object ansync = new object();
+        private object sync = new object();
 
         // ===== [速度/ETA管理] FileDown インスタンス単位 =====
         private double _emaTaskSpeedBytesPerSecond;
@@ -94,7 +94,7 @@ namespace LORVOTRA
                 userMessage = "Error: 不明なエラーが発生しました。";
 
             CurlClient curl = null;
-            lock (ansync)
+            lock (sync)
             {
                 if (_abort) return;
                 _abort = true;
@@ -231,7 +231,7 @@ namespace LORVOTRA
             {
                 foreach (MyFileInfo fi in downloadFileList)
                 {
-                    string tmp = this.SaveDir + fi.LocalFlePath;
+                    string tmp = this.SaveDir + fi.LocalFilePath;
                     if (File.Exists(tmp))
                     {
                         long len = new FileInfo(tmp).Length;
@@ -243,7 +243,7 @@ namespace LORVOTRA
             }
             catch { }
 
-            lock (this.ansync)
+            lock (this.sync)
             {
                 this._abort = false;
                 this._fatalErrorMessage = null;
@@ -261,43 +261,42 @@ namespace LORVOTRA
             this.Window.UpdateSpeedAndRemainingTime(this._lastTaskSpeedText, "--:--:--");
 
             CurlClient curl = Helper.GetCurlClient();
-            lock (this.ansync)
+            lock (this.sync)
             {
                 this._activeCurl = curl;
             }
 
             LogisTrac.WriteLog("ファイルのダウンロード");
-            Task testTask = new Task(delegate
+            Task downloadTask = new Task(delegate
             {
                 // ダウンロード(一時ファイル)
                 foreach (MyFileInfo fileInfo in downloadFileList)
                 {
                     if (IsAborted()) break;
                     // 一行ログ（UI）を簡潔に保つ
-                    string directory = this.SaveDir + fileInfo.Path;
+                    string filePath = this.SaveDir + fileInfo.Path;
                     try
                     {
                         try
                         {
                             string prefix = null;
-                            string displayPath = null;
                             string remainText = null;
                             string speedText = null;
-                            lock (this.ansync)
+                            lock (this.sync)
                             {
                                 long thisFileDone = 0;
                                 try
                                 {
-                                    string tmp = this.SaveDir + fileInfo.LocalFlePath;
+                                    string tmp = this.SaveDir + fileInfo.LocalFilePath;
                                     if (File.Exists(tmp)) thisFileDone = new FileInfo(tmp).Length;
                                 }
                                 catch { }
 
-                                double thisMiB = (double)thisFileDone / 1024.0 / 1024.0;
-                                double thisFileMiB = (double)fileInfo.FileSize / 1024.0 / 1024.0;
-                                double totalMiB = (double)this.BytesReceived / 1024.0 / 1024.0;
-                                double totalDoneMiB = (double)totalDownloadBytes / 1024.0 / 1024.0;
-                                prefix = "ダウンロード： " + Path.GetFileName(directory)
+                                double thisMiB = thisFileDone / 1024.0 / 1024.0;
+                                double thisFileMiB = fileInfo.FileSize / 1024.0 / 1024.0;
+                                double totalMiB = this.BytesReceived / 1024.0 / 1024.0;
+                                double totalDoneMiB = totalDownloadBytes / 1024.0 / 1024.0;
+                                prefix = "ダウンロード： " + Path.GetFileName(filePath)
                                          + "（" + thisMiB.ToString("0.00") + "/" + thisFileMiB.ToString("0.00") + " MiB, done "
                                          + totalMiB.ToString("0.00") + "/" + totalDoneMiB.ToString("0.00") + " MiB）";
 
@@ -327,7 +326,7 @@ namespace LORVOTRA
                 }
 
                 curl = null;
-                lock (this.ansync)
+                lock (this.sync)
                 {
                     this._activeCurl = null;
                 }
@@ -347,18 +346,18 @@ namespace LORVOTRA
                     if (IsAborted()) return;
                     if (fileInfo.DownloadSuccess)
                     {
-                        string localFileName = fileInfo.LocalFlePath;
+                        string localFileName = fileInfo.LocalFilePath;
                         string localFilePath = this.SaveDir + localFileName;
-                        string directory = this.SaveDir + fileInfo.Path;
+                        string filePath = this.SaveDir + fileInfo.Path;
                         try
                         {
                             if (!IsInsideDirectory(this.SaveDir, localFileName) || !IsInsideDirectory(this.SaveDir, fileInfo.Path))
                                 throw new IOException("保存先のパスが保存フォルダの外を指しています。: " + fileInfo.Path);
-                            CreateParentDirectory(directory);
-                            if (File.Exists(directory))
-                                File.Delete(directory);
+                            CreateParentDirectory(filePath);
+                            if (File.Exists(filePath))
+                                File.Delete(filePath);
                             if (HasTestFault("RENAME_FAIL")) throw new IOException("TEST: rename failed");
-                            File.Move(localFilePath, directory);
+                            File.Move(localFilePath, filePath);
                             downLoadSuccessCount++;
                         }
                         catch (Exception exRename)
@@ -417,8 +416,7 @@ namespace LORVOTRA
                 try
                 {
                     // ダウンロード速度を計測する
-                    TimeSpan result = DateTime.Now - this.StartDownloadTime;
-                    double sendTotalTime = result.TotalSeconds;
+                    double sendTotalTime = (DateTime.Now - this.StartDownloadTime).TotalSeconds;
                     if (sendTotalTime <= 0) sendTotalTime = 1;
                     yourDownloadMegaBytes = (this.BytesReceived / 1024 / 1024).ToString("0.00");
                     yourDownloadMegaSpeed = (this.BytesReceived / sendTotalTime / 1024 / 1024).ToString("0.00");
@@ -472,7 +470,7 @@ namespace LORVOTRA
                         string successInfo = string.Format("filenum={0}&done={1}&bytes={2}&time={3}", filenum, done, bytes, totalDownloadSeconds);
                         string successUrl = frmGwan.CurrentServerDomain + "result.php?" + successInfo;
                         string err;
-                        string result =　curl2.RequestString(successUrl, "GET", null, null, null, out err, true, true, 3);
+                        string result = curl2.RequestString(successUrl, "GET", null, null, null, out err, true, true, 3);
                         if (!string.IsNullOrEmpty(err)) throw new WebException(err);
                         LogisTrac.WriteLog("uploadLog result:" + result);
                     }
@@ -487,7 +485,7 @@ namespace LORVOTRA
                 // タイトルバー終了表示（00:00:00を出してから終了）
                 try
                 {
-                    lock (this.ansync)
+                    lock (this.sync)
                     {
                         this._lastEtaText = "00:00:00";
                         this._etaDisplaySeconds = 0;
@@ -500,7 +498,7 @@ namespace LORVOTRA
                 this.Window.CloseProcess();
             });
 
-            testTask.Start();
+            downloadTask.Start();
         }
 
         /// <summary>
@@ -607,7 +605,7 @@ namespace LORVOTRA
                     CopyDirectory(folderPath, saveDirPath + "\\" + Path.GetFileName(folderPath));
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // A failed copy is passed on, so the caller does not take a partial copy for a whole one.
                 throw;
@@ -619,13 +617,13 @@ namespace LORVOTRA
             try
             {
                 if (IsAborted()) return;
-                if (!IsInsideDirectory(this.SaveDir, fileInfo.LocalFlePath) || !IsInsideDirectory(this.SaveDir, fileInfo.Path))
+                if (!IsInsideDirectory(this.SaveDir, fileInfo.LocalFilePath) || !IsInsideDirectory(this.SaveDir, fileInfo.Path))
                 {
                     string pathErr = "保存先のパスが保存フォルダの外を指しています。(" + fileInfo.Path + ")";
                     AbortFatal(BuildUiFatalErrorMessage(fileInfo.Path, pathErr), pathErr, fileInfo.Path);
                     return;
                 }
-                string saveFile = this.SaveDir + fileInfo.LocalFlePath;
+                string saveFile = this.SaveDir + fileInfo.LocalFilePath;
                 string fileUrl = this.BasicUrl + fileInfo.Path;
 
                 // ダウンロード
@@ -650,14 +648,14 @@ namespace LORVOTRA
                     string bottomMessage = null;
                     string speedText = null;
                     string remainText = null;
-                    lock (this.ansync)
+                    lock (this.sync)
                     {
                         // 累積
-                        long thisReceived = downloadinfo.ThisTiemReceivedBytes;
+                        long thisReceived = downloadinfo.ThisTimeReceivedBytes;
                         if (thisReceived > 0)
                             this.BytesReceived += thisReceived;
 
-                        double remaining = (double)totalDownloadBytes - (double)this.BytesReceived;
+                        double remaining = totalDownloadBytes - this.BytesReceived;
                         if (remaining < 0) remaining = 0;
 
                         // ===== [速度/ETA管理] 時間窓（EMA）で実測の平均速度を推定 =====
@@ -669,7 +667,7 @@ namespace LORVOTRA
                             {
                                 TimeSpan windowTs = now - _lastSpeedSampleUtc;
                                 double windowSec = windowTs.TotalSeconds;
-                                double windowBytes = (double)this.BytesReceived - _lastSpeedSampleBytes;
+                                double windowBytes = this.BytesReceived - _lastSpeedSampleBytes;
 
                                 bool ok = false;
                                 if (windowSec > 0 && windowBytes > 0)
@@ -695,12 +693,12 @@ namespace LORVOTRA
                             else
                             {
                                 if (downloadinfo.SpeedBytesPerSecond > 0)
-                                    _emaTaskSpeedBytesPerSecond = (double)downloadinfo.SpeedBytesPerSecond;
+                                    _emaTaskSpeedBytesPerSecond = downloadinfo.SpeedBytesPerSecond;
                             }
 
                             // 次のサンプルの起点は「受け取りが入った時刻」
                             _lastSpeedSampleUtc = now;
-                            _lastSpeedSampleBytes = (double)this.BytesReceived;
+                            _lastSpeedSampleBytes = this.BytesReceived;
                         }
 
                         // 「実測の平均」速度（EMA）優先
@@ -708,7 +706,7 @@ namespace LORVOTRA
 
                         // EMAが未計算なら補助で使う
                         if (taskSpeed <= 0 && downloadinfo.SpeedBytesPerSecond > 0)
-                            taskSpeed = (double)downloadinfo.SpeedBytesPerSecond;
+                            taskSpeed = downloadinfo.SpeedBytesPerSecond;
 
                         if (taskSpeed > 0)
                         {
@@ -720,16 +718,16 @@ namespace LORVOTRA
                         }
 
                         // UI表示
-                        double totalMiB = (double)this.BytesReceived / 1024.0 / 1024.0;
-                        double totalDoneMiB = (double)totalDownloadBytes / 1024.0 / 1024.0;
-                        double thisFileMiB = (double)downloadinfo.ReceivedBytes / 1024.0 / 1024.0;
-                        double thisFileLenMiB = (double)fileInfo.FileSize / 1024.0 / 1024.0;
+                        double totalMiB = this.BytesReceived / 1024.0 / 1024.0;
+                        double totalDoneMiB = totalDownloadBytes / 1024.0 / 1024.0;
+                        double thisFileMiB = downloadinfo.ReceivedBytes / 1024.0 / 1024.0;
+                        double thisFileLenMiB = fileInfo.FileSize / 1024.0 / 1024.0;
                         bottomMessage = "ダウンロード： " + Path.GetFileName(fileInfo.Path)
                                        + "（" + thisFileMiB.ToString("0.00") + "/" + thisFileLenMiB.ToString("0.00") + " MiB, total "
                                        + totalMiB.ToString("0.00") + "/" + totalDoneMiB.ToString("0.00") + " MiB）";
 
                         // 残り時間（平均速度 EMA があればそれを優先して算出）
-                        double remainingForEta = (double)totalDownloadBytes - (double)this.BytesReceived;
+                        double remainingForEta = totalDownloadBytes - this.BytesReceived;
                         if (remainingForEta < 0) remainingForEta = 0;
 
                         if (remainingForEta <= 0)
@@ -820,7 +818,7 @@ namespace LORVOTRA
                         }
                         if (HasTestFault("FILE_IN_USE")) { checkOk = false; errMsg = "ファイルが他のプロセスにより使用中です。（" + fileInfo.Path + "）"; }
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                         checkOk = false;
                     }
@@ -828,7 +826,7 @@ namespace LORVOTRA
                     if (checkOk)
                     {
                         this.Window.UpdateProgressBar();
-                        lock (this.ansync)
+                        lock (this.sync)
                         {
                             this.downloadSuccessFileCount++;
                             fileInfo.DownloadSuccess = true;

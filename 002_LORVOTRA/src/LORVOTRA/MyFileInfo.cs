@@ -19,7 +19,7 @@ namespace LORVOTRA
                 // named.
                 if (string.IsNullOrEmpty(_Path))
                 {
-                    LocalFlePath = _Path;
+                    LocalFilePath = _Path;
                     return;
                 }
                 // Backslashes and a leading slash are normalised first so that both separator
@@ -37,7 +37,7 @@ namespace LORVOTRA
                     fileName = fileName.Substring("CDIMG/".Length);
                 }
                 // For example, "\CDIMG\a\b.jpg" becomes "CDIMG/.cache/a/b.jpg.download".
-                LocalFlePath = "CDIMG/.cache/" + fileName + ".download";
+                LocalFilePath = "CDIMG/.cache/" + fileName + ".download";
             }
         }
 
@@ -45,7 +45,7 @@ namespace LORVOTRA
 
         public long FileSize { get; set; }
 
-        public string LocalFlePath { get; set; }
+        public string LocalFilePath { get; set; }
 
         public bool DownloadSuccess { get; set; }
     }
@@ -86,8 +86,8 @@ namespace LORVOTRA
                 dif = y.LastModificationTime - x.LastModificationTime;
             }
             // This is true only when the two times are more than 3 seconds apart.
-            bool isLastModificationTimeTheSame = dif.TotalSeconds > 3;
-            if (isPathTheSame && isLastModificationTimeTheSame)
+            bool isLastModificationTimeDifferent = dif.TotalSeconds > 3;
+            if (isPathTheSame && isLastModificationTimeDifferent)
             {
                 return true;
             }
