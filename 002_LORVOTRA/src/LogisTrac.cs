@@ -61,7 +61,7 @@ public class LogisTrac
 
     private static string GetLogTag()
     {
-        if (Constants.Model != RunMode.WindowsService)
+        if (Constants.Mode != RunMode.WindowsService)
         {
             return "D";
         }

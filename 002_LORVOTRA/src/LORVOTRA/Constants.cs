@@ -7,7 +7,7 @@ namespace LORVOTRA
 {
     public class Constants
     {
-        public static RunMode Model = RunMode.WindowsForm;
+        public static RunMode Mode = RunMode.WindowsForm;
 
         public const string GET_STATUS_SCRIPT_NAME = "getstatus.php";
         public const string REPORT_SCRIPT_NAME = "report.php";
@@ -21,7 +21,7 @@ namespace LORVOTRA
         public static readonly string APP_VERSION = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
         public const string SERVICE_NAME = "LORVOTRA";
 
-        public const string PERMISSION_OPRATION_SUCCESS = "successful";
+        public const string PERMISSION_OPERATION_SUCCESS = "successful";
 
         public const string NO_SERVICE = "[SC] EnumQueryServicesStatus:OpenService FAILED 1060:";
         public const string SERVICE_RUNNING = "RUNNING";

@@ -33,7 +33,7 @@ namespace LORVOTRA
             this.pbSchedule = new System.Windows.Forms.ProgressBar();
             this.btnDownload = new System.Windows.Forms.Button();
             this.lblDownloadSpeed = new System.Windows.Forms.Label();
-            this.button2 = new System.Windows.Forms.Button();
+            this.btnSetting = new System.Windows.Forms.Button();
             this.lblAppState = new System.Windows.Forms.Label();
             this.label3 = new System.Windows.Forms.Label();
             this.timer1 = new System.Windows.Forms.Timer(this.components);
@@ -66,15 +66,15 @@ namespace LORVOTRA
             this.lblDownloadSpeed.Size = new System.Drawing.Size(0, 12);
             this.lblDownloadSpeed.TabIndex = 2;
             // 
-            // button2
+            // btnSetting
             // 
-            this.button2.Location = new System.Drawing.Point(534, 73);
-            this.button2.Name = "button2";
-            this.button2.Size = new System.Drawing.Size(75, 23);
-            this.button2.TabIndex = 3;
-            this.button2.Text = "設定";
-            this.button2.UseVisualStyleBackColor = true;
-            this.button2.Click += new System.EventHandler(this.button2_Click);
+            this.btnSetting.Location = new System.Drawing.Point(534, 73);
+            this.btnSetting.Name = "btnSetting";
+            this.btnSetting.Size = new System.Drawing.Size(75, 23);
+            this.btnSetting.TabIndex = 3;
+            this.btnSetting.Text = "設定";
+            this.btnSetting.UseVisualStyleBackColor = true;
+            this.btnSetting.Click += new System.EventHandler(this.btnSetting_Click);
             // 
             // lblAppState
             // 
@@ -117,7 +117,7 @@ namespace LORVOTRA
             this.Controls.Add(this.lblSpeed);
             this.Controls.Add(this.label3);
             this.Controls.Add(this.lblAppState);
-            this.Controls.Add(this.button2);
+            this.Controls.Add(this.btnSetting);
             this.Controls.Add(this.lblDownloadSpeed);
             this.Controls.Add(this.btnDownload);
             this.Controls.Add(this.pbSchedule);
@@ -128,7 +128,7 @@ namespace LORVOTRA
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
             this.Text = "頂 for LGWAN ";
             this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.frmGwan_FormClosing);
-            this.Load += new System.EventHandler(this.Form1_Load);
+            this.Load += new System.EventHandler(this.frmGwan_Load);
             this.Shown += new System.EventHandler(this.frmGwan_Shown);
             this.ResumeLayout(false);
             this.PerformLayout();
@@ -140,7 +140,7 @@ namespace LORVOTRA
         private System.Windows.Forms.ProgressBar pbSchedule;
         private System.Windows.Forms.Button btnDownload;
         private System.Windows.Forms.Label lblDownloadSpeed;
-        private System.Windows.Forms.Button button2;
+        private System.Windows.Forms.Button btnSetting;
         private System.Windows.Forms.Label lblAppState;
         private System.Windows.Forms.Label label3;
         private System.Windows.Forms.Timer timer1;

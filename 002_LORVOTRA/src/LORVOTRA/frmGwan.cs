@@ -27,10 +27,10 @@ namespace LORVOTRA
 
         public frmGwan(RunMode runMode)
         {
-            Constants.Model = runMode;
+            Constants.Mode = runMode;
             LogisTrac.WriteLog("#### LORVOTRA START #############################");
 
-            if (Constants.Model == RunMode.WindowsService)
+            if (Constants.Mode == RunMode.WindowsService)
             {
                 try
                 {
@@ -41,12 +41,12 @@ namespace LORVOTRA
                        
                     }
                     File.Delete(path);
-                    CreatFlag("+");
+                    CreateFlag("+");
 
                 }
                 catch (Exception)
                 {
-                    CreatFlag("-");
+                    CreateFlag("-");
 
                 }
             }
@@ -61,32 +61,32 @@ namespace LORVOTRA
             try
             {
 
-                File.Delete(Application.StartupPath + @"\" + "LORVOTRA_OLD.exe");
-                File.Delete(Application.StartupPath + @"\" + "Jallarix5.Common.Old.dll");
+                File.Delete(Application.StartupPath + @"\" + OLD_APP_NAME);
+                File.Delete(Application.StartupPath + @"\" + OLD_COMMON_LIB_NAME);
             }
             catch (Exception)
             {
             }
             
-            this._Time = 0;
-            this.IsDo = false;
+            this.ShownCount = 0;
+            this.IsCalcDone = false;
 
             //在任务计划模式下，如果日志一小时未更新，则退出
-            if (Constants.Model == RunMode.WindowsTaskSchedule)
+            if (Constants.Mode == RunMode.WindowsTaskSchedule)
             {
-                Task ttag = new Task(() =>
+                Task watchdog = new Task(() =>
                 {
 
                     try
                     {
 
-                        bool flg = true;
-                        while (flg)
+                        bool running = true;
+                        while (running)
                         {
-                           DateTime dt=  LogisTrac.GetLastWriteLogTime();
-                           if ((int)(DateTime.Now- dt).TotalHours>=1)
+                           DateTime lastWriteLogTime=  LogisTrac.GetLastWriteLogTime();
+                           if ((DateTime.Now- lastWriteLogTime).TotalHours>=1)
                            {
-                                flg = false;
+                                running = false;
                                 LogisTrac.WriteLog("ログは1時間に更新されていません。プログラム自動オフ");
                                 this.Invoke(new EventHandler((e, m) =>
                                 {
@@ -104,7 +104,7 @@ namespace LORVOTRA
                 });
 
 
-                ttag.Start();
+                watchdog.Start();
             }
 
             ServicePointManager.DefaultConnectionLimit = 50;
@@ -131,7 +131,7 @@ namespace LORVOTRA
             }
         }
 
-        private void CreatFlag(string text)
+        private void CreateFlag(string text)
         {
             try
             {
@@ -150,7 +150,7 @@ namespace LORVOTRA
             get; set;
         }
 
-        private void Form1_Load(object sender, EventArgs e)
+        private void frmGwan_Load(object sender, EventArgs e)
         {
             LogisTrac.WriteLog("Form_Load Event");
             this.Text = this.Text + Constants.APP_VERSION;
@@ -166,28 +166,27 @@ namespace LORVOTRA
 
         private void btnDownload_Click(object sender, EventArgs e)
         {
-            this.DownoadFile();
+            this.DownloadFile();
         }
 
-        public void DownoadFile()
+        public void DownloadFile()
         {
-            int num = 1800000;
-            for (int i = 0; i < num; i++)
+            for (int i = 0; i < 1800000; i++)
             {
-                if (this.IsDo)
+                if (this.IsCalcDone)
                 {
                     break;
                 }
                 Application.DoEvents();
                 Thread.Sleep(20);
             }
-            this.IsDo = false;
+            this.IsCalcDone = false;
             if (this.btnDownload.Enabled && this.DownloadList.Count > 0)
             {
                 this.Invoke(new EventHandler(delegate (object e, EventArgs m)
                 {
                     this.btnDownload.Enabled = false;
-                    this.button2.Enabled = false;
+                    this.btnSetting.Enabled = false;
                     this.pbSchedule.Maximum = 0;
                     this.pbSchedule.Maximum = this.DownloadList.Count;
                 }));
@@ -203,7 +202,7 @@ namespace LORVOTRA
             }
         }
 
-        public bool IsDo { get; set; }
+        public bool IsCalcDone { get; set; }
 
         public List<string> ShareDirs { get; set; }
 
@@ -248,8 +247,8 @@ namespace LORVOTRA
             try
             {
                 FileVersionInfo info = FileVersionInfo.GetVersionInfo(exePath);
-                string text = !string.IsNullOrWhiteSpace(info.FileVersion) ? info.FileVersion : info.ProductVersion;
-                return TryParseVersionText(text, out version);
+                string versionText = !string.IsNullOrWhiteSpace(info.FileVersion) ? info.FileVersion : info.ProductVersion;
+                return TryParseVersionText(versionText, out version);
             }
             catch
             {
@@ -262,12 +261,12 @@ namespace LORVOTRA
             MyFileInfo myFileInfo = this.DownloadList.Find((MyFileInfo p) => p.Path.IndexOf("LGWAN16/SETUP_LGWAN_NOADMIN.EXE") != -1);
             if (myFileInfo != null)
             {
-                string text = General.GetTempPath() + @"SETUP_LGWAN_NOADMIN.EXE";
+                string installerTempPath = General.GetTempPath() + @"SETUP_LGWAN_NOADMIN.EXE";
                 try
                 {
-                    if (File.Exists(text))
+                    if (File.Exists(installerTempPath))
                     {
-                        File.Delete(text);
+                        File.Delete(installerTempPath);
                     }
                 }
                 catch
@@ -275,15 +274,15 @@ namespace LORVOTRA
                     this.UpdateAppState("SETUP_LGWANNOAIIN. EXEを削除できません。", true);
                     return;
                 }
-                string text2 = this._SaveDir + myFileInfo.Path;
-                if (!File.Exists(text2))
+                string installerPath = this._SaveDir + myFileInfo.Path;
+                if (!File.Exists(installerPath))
                 {
-                    LogisTrac.WriteLog("自己更新のインストーラーが見つかりません。" + text2);
+                    LogisTrac.WriteLog("自己更新のインストーラーが見つかりません。" + installerPath);
                 }
                 else
                 {
                     System.Version installerVersion;
-                    bool okInstaller = TryGetExeVersion(text2, out installerVersion);
+                    bool okInstaller = TryGetExeVersion(installerPath, out installerVersion);
                     System.Version currentVersion;
                     bool okCurrent = TryGetExeVersion(Application.ExecutablePath, out currentVersion);
                     if (!okInstaller || !okCurrent)
@@ -296,14 +295,14 @@ namespace LORVOTRA
                     }
                     else
                     {
-                        File.Copy(text2, text, true);
-                        File.Move(Application.StartupPath + @"\LORVOTRA.exe", Application.StartupPath + @"\" + "LORVOTRA_OLD.exe");
+                        File.Copy(installerPath, installerTempPath, true);
+                        File.Move(Application.StartupPath + @"\LORVOTRA.exe", Application.StartupPath + @"\" + OLD_APP_NAME);
                         LogisTrac.WriteLog("LORVOTRAの自己更新を行います。");
-                        Process.Start(text, "/S");
+                        Process.Start(installerTempPath, "/S");
                     }
                 }
             }
-            switch (Constants.Model)
+            switch (Constants.Mode)
             {
                 case RunMode.WindowsTaskSchedule:
                     this.ExecCmd();
@@ -343,20 +342,20 @@ namespace LORVOTRA
 
         private void ExecCmd()
         {
-            string text = Application.StartupPath + @"\PostUpdate.BAT";
-            if (File.Exists(text))
+            string batchPath = Application.StartupPath + @"\PostUpdate.BAT";
+            if (File.Exists(batchPath))
             {
-                if (Constants.Model == RunMode.WindowsTaskSchedule)
+                if (Constants.Mode == RunMode.WindowsTaskSchedule)
                 {
                     LogisTrac.WriteLog("PostUpdate.BAT /quietを起動します。");
-                    Process.Start(text, "/quiet");
+                    Process.Start(batchPath, "/quiet");
                 }
                 else
                 {
                     LogisTrac.WriteLog("PostUpdate.BATを起動します。");
-                    Process process = Process.Start(text);
+                    Process process = Process.Start(batchPath);
                     // Before a shutdown after a /service update the batch is waited for, so the shutdown does not cut it off.
-                    if (Constants.Model == RunMode.WindowsService && this.IsShutdown())
+                    if (Constants.Mode == RunMode.WindowsService && this.IsShutdown())
                     {
                         process.WaitForExit();
                     }
@@ -389,7 +388,7 @@ namespace LORVOTRA
             base.BeginInvoke(new EventHandler(delegate (object e, EventArgs m)
             {
                 this.btnDownload.Enabled = true;
-                this.button2.Enabled = true;
+                this.btnSetting.Enabled = true;
             }));
         }
 
@@ -529,7 +528,7 @@ namespace LORVOTRA
                             continue;
                         }
 
-                        string rel = string.IsNullOrWhiteSpace(fi.LocalFlePath) ? (fi.Path ?? "") : fi.LocalFlePath;
+                        string rel = string.IsNullOrWhiteSpace(fi.LocalFilePath) ? (fi.Path ?? "") : fi.LocalFilePath;
                         string local = this._SaveDir + rel;
                         if (File.Exists(local))
                         {
@@ -603,12 +602,12 @@ namespace LORVOTRA
                         this.UpdateAppState("curl.exe が見つかりませんでした。Windows のシステム環境をご確認ください。");
                         return;
                     }
-                    string text = UserConfig.Get("share", "value").TrimEnd('\\');
-                    if (string.IsNullOrEmpty(text)) { text = General.GetTempPath().TrimEnd('\\'); }
-                    LogisTrac.WriteLog("同期フォルダー " + text);
-                    this._SaveDir = text + @"\";
-                    text = text + @"\" + "CDIMG";
-                    string cacheDir = System.IO.Path.Combine(text, ".cache");
+                    string localDir = UserConfig.Get("share", "value").TrimEnd('\\');
+                    if (string.IsNullOrEmpty(localDir)) { localDir = General.GetTempPath().TrimEnd('\\'); }
+                    LogisTrac.WriteLog("同期フォルダー " + localDir);
+                    this._SaveDir = localDir + @"\";
+                    localDir = localDir + @"\" + "CDIMG";
+                    string cacheDir = System.IO.Path.Combine(localDir, ".cache");
                     // Keep internal cache inside CDIMG
                     try
                     {
@@ -633,38 +632,38 @@ namespace LORVOTRA
                     }
 
                     this.DownloadList = new List<MyFileInfo>();
-                    string text2 = string.Empty;
-                    string text3 = string.Empty;
+                    string serverDomain = string.Empty;
+                    string errorMessage = string.Empty;
                     this.UpdateAppState("サーバーの状態を確認しています。");
-                    string status = Helper.GetStatus(out text2, out text3, Constants.Model, false);
-                    if (!string.IsNullOrEmpty(text3))
+                    string status = Helper.GetStatus(out serverDomain, out errorMessage, Constants.Mode, false);
+                    if (!string.IsNullOrEmpty(errorMessage))
                     {
-                        this.UpdateAppState(text3);
+                        this.UpdateAppState(errorMessage);
                     }
                     else
                     {
-                        CurrentServerDomain = text2;
+                        CurrentServerDomain = serverDomain;
                         if (string.IsNullOrEmpty(status))
                         {
                             this.UpdateAppState("通信異常、設定を見直してください");
                         }
                         else
                         {
-                            LogisTrac.WriteLog("同期サーバー " + text2);
+                            LogisTrac.WriteLog("同期サーバー " + serverDomain);
                             JObject jobject = (JObject)JsonConvert.DeserializeObject(status);
                             if (jobject != null && jobject["status"].ToString() == "ok")
                             {
-                                string text7 = string.Empty;
-                                foreach (JProperty jproperty in ((IEnumerable<JProperty>)jobject.Properties()))
+                                string checkText = string.Empty;
+                                foreach (JProperty jproperty in jobject.Properties())
                                 {
                                     if (jproperty.Name == "c")
                                     {
                                         break;
                                     }
-                                    text7 = text7 + Convert.ToString(jproperty.Name) + Convert.ToString(jproperty.Value);
+                                    checkText = checkText + jproperty.Name + Convert.ToString(jproperty.Value);
                                 }
-                                text7 += "CHECK_CODE_SALT_PLACEHOLDER";
-                                string md = MD5Util.GetMD5(text7, "utf-8").ToLower();
+                                checkText += "CHECK_CODE_SALT_PLACEHOLDER";
+                                string md = MD5Util.GetMD5(checkText, "utf-8").ToLower();
                                 if (Convert.ToString(jobject["c"]) != md)
                                 {
                                     this.UpdateAppState("チェックコードが正しくありません。");
@@ -672,19 +671,19 @@ namespace LORVOTRA
                                 }
                                 else
                                 {
-                                    if ((Constants.Model != RunMode.WindowsInteract) && (Constants.Model != RunMode.WindowsTaskSchedule))
+                                    if ((Constants.Mode != RunMode.WindowsInteract) && (Constants.Mode != RunMode.WindowsTaskSchedule))
                                     {
-                                        int num16 = Convert.ToInt32(jobject["delay"]);
-                                        DateTime dateTime2 = DateTime.Now.AddSeconds((double)num16);
-                                        LogisTrac.WriteLog("更新" + num16.ToString() + "秒遅延して、" + dateTime2.ToString("HH:mm:ss") + " に予定しています。");
-                                        int balanceSeconds = num16;
-                                        for (int j = 0; j < num16; j++)
+                                        int delaySeconds = Convert.ToInt32(jobject["delay"]);
+                                        DateTime startTime = DateTime.Now.AddSeconds(delaySeconds);
+                                        LogisTrac.WriteLog("更新" + delaySeconds.ToString() + "秒遅延して、" + startTime.ToString("HH:mm:ss") + " に予定しています。");
+                                        int balanceSeconds = delaySeconds;
+                                        for (int j = 0; j < delaySeconds; j++)
                                         {
                                             // 更新UI上显示的倒计时
                                             this.Invoke(new EventHandler((e, m) =>
                                             {
                                                 balanceSeconds--;
-                                                string countdownText = dateTime2.ToString("HH:mm:ss") + " に更新が始まります。残り ";
+                                                string countdownText = startTime.ToString("HH:mm:ss") + " に更新が始まります。残り ";
                                                 this.lblAppState.Text = countdownText + balanceSeconds.ToString() + " 秒";
                                             }));
                                             // 等待 1 秒后继续
@@ -702,17 +701,17 @@ namespace LORVOTRA
                             }
 
                             CurlClient client = Helper.GetCurlClient();
-                            string url2 = text2 + "filelist.php?script=" + Constants.APP_VERSION + "&nolog=1";
-                            string httptext = string.Empty;
-                            status = client.RequestString(url2, "GET", null, null, null, out httptext, true, true, 3);
-                            if (!string.IsNullOrEmpty(httptext))
+                            string fileListUrl = serverDomain + "filelist.php?script=" + Constants.APP_VERSION + "&nolog=1";
+                            string error = string.Empty;
+                            status = client.RequestString(fileListUrl, "GET", null, null, null, out error, true, true, 3);
+                            if (!string.IsNullOrEmpty(error))
                             {
-                                throw new WebException(httptext);
+                                throw new WebException(error);
                             }
                             else if (!string.IsNullOrEmpty(status))
                             {
                                 this.UpdateAppState("必要な更新ファイルを確認しています。");
-                                List<MyFileInfo> list = new List<MyFileInfo>();
+                                List<MyFileInfo> serverFiles = new List<MyFileInfo>();
                                 status = status.Remove(0, status.IndexOf("<body>"));
                                 status = status.Remove(status.LastIndexOf("</html>"));
                                 XmlDocument xmlDocument = new XmlDocument
@@ -721,62 +720,62 @@ namespace LORVOTRA
                                     XmlResolver = null
                                 };
                                 xmlDocument.LoadXml(status);
-                                foreach (object obj in xmlDocument.SelectNodes("body/table/tr"))
+                                foreach (XmlNode row in xmlDocument.SelectNodes("body/table/tr"))
                                 {
-                                    XmlNodeList xmlNodeList = ((XmlNode)obj).SelectNodes("td");
-                                    string text8 = xmlNodeList[0].InnerText;
-                                    long num17 = 0L;
-                                    long.TryParse(xmlNodeList[1].InnerText, out num17);
-                                    string text9 = xmlNodeList[2].InnerText;
-                                    if (num17 > 0)
+                                    XmlNodeList xmlNodeList = row.SelectNodes("td");
+                                    string path = xmlNodeList[0].InnerText;
+                                    long fileSize = 0L;
+                                    long.TryParse(xmlNodeList[1].InnerText, out fileSize);
+                                    string lastModificationTime = xmlNodeList[2].InnerText;
+                                    if (fileSize > 0)
                                     {
-                                        list.Add(new MyFileInfo
+                                        serverFiles.Add(new MyFileInfo
                                         {
-                                            FileSize = num17,
-                                            LastModificationTime = Convert.ToDateTime(text9),
-                                            Path = text8
+                                            FileSize = fileSize,
+                                            LastModificationTime = Convert.ToDateTime(lastModificationTime),
+                                            Path = path
                                         });
                                     }
                                     else
                                     {
-                                        LogisTrac.WriteLog(text8 + " is 0KB, skipping download.");
+                                        LogisTrac.WriteLog(path + " is 0KB, skipping download.");
                                     }
                                 }
                                 this.ShareDirs = new List<string>();
                                 for (int i = 1; i <= 10; i++)
                                 {
-                                    string text10 = UserConfig.Get("share" + i, "value").TrimEnd('\\');
-                                    if (string.IsNullOrEmpty(text10)) { break; }
-                                    LogisTrac.WriteLog("同期フォルダー " + text10);
-                                    this.ShareDirs.Add(text10 + @"\");
-                                    text10 += @"\" + "CDIMG";
-                                    if (!Directory.Exists(text10))
+                                    string shareDir = UserConfig.Get("share" + i, "value").TrimEnd('\\');
+                                    if (string.IsNullOrEmpty(shareDir)) { break; }
+                                    LogisTrac.WriteLog("同期フォルダー " + shareDir);
+                                    this.ShareDirs.Add(shareDir + @"\");
+                                    shareDir += @"\" + "CDIMG";
+                                    if (!Directory.Exists(shareDir))
                                     {
-                                        Directory.CreateDirectory(text10);
+                                        Directory.CreateDirectory(shareDir);
                                     }
                                 }
-                                List<MyFileInfo> list2 = new List<MyFileInfo>();
-                                if (!Directory.Exists(text))
+                                List<MyFileInfo> localFiles = new List<MyFileInfo>();
+                                if (!Directory.Exists(localDir))
                                 {
-                                    Directory.CreateDirectory(text);
+                                    Directory.CreateDirectory(localDir);
                                 }
-                                if (Directory.Exists(text))
+                                if (Directory.Exists(localDir))
                                 {
-                                    this.GetLocalFiels(text, list2);
+                                    this.GetLocalFiles(localDir, localFiles);
                                 }
-                                IEnumerable<MyFileInfo> enumerable = list2.Except(list, new PathComparer());
+                                IEnumerable<MyFileInfo> deletedFiles = localFiles.Except(serverFiles, new PathComparer());
                                 try
                                 {
-                                    foreach (MyFileInfo myFileInfo in enumerable)
+                                    foreach (MyFileInfo myFileInfo in deletedFiles)
                                     {
-                                        string text11 = this._SaveDir + "\\" + myFileInfo.Path;
-                                        string text12 = "";
-                                        try { text12 = System.IO.Path.GetFileName(myFileInfo.Path); } catch { }
-                                        if (string.IsNullOrEmpty(text12) || !text12.EndsWith(".download", StringComparison.OrdinalIgnoreCase))
+                                        string localPath = this._SaveDir + "\\" + myFileInfo.Path;
+                                        string fileName = "";
+                                        try { fileName = System.IO.Path.GetFileName(myFileInfo.Path); } catch { }
+                                        if (string.IsNullOrEmpty(fileName) || !fileName.EndsWith(".download", StringComparison.OrdinalIgnoreCase))
                                         {
-                                            if (File.Exists(text11))
+                                            if (File.Exists(localPath))
                                             {
-                                                File.Delete(text11);
+                                                File.Delete(localPath);
                                             }
                                         }
                                     }
@@ -784,14 +783,14 @@ namespace LORVOTRA
                                 catch (Exception)
                                 {
                                 }
-                                IEnumerable<MyFileInfo> enumerable2 = list.Except(list2, new PathComparer());
-                                this.DownloadList.AddRange(enumerable2);
-                                IEnumerable<MyFileInfo> enumerable3 = list.Intersect(list2, new LastModificationTimeComparer());
-                                this.DownloadList.AddRange(enumerable3);
+                                IEnumerable<MyFileInfo> newFiles = serverFiles.Except(localFiles, new PathComparer());
+                                this.DownloadList.AddRange(newFiles);
+                                IEnumerable<MyFileInfo> changedFiles = serverFiles.Intersect(localFiles, new LastModificationTimeComparer());
+                                this.DownloadList.AddRange(changedFiles);
                                 if (this.DownloadList.Count == 0)
                                 {
                                     this.ErrorMessage = "すでに最新になっています。更新は必要ありません。";
-                                    this.IsDo = true;
+                                    this.IsCalcDone = true;
                                     this.CloseProcess();
                                 }
                                 else
@@ -826,7 +825,7 @@ namespace LORVOTRA
                                             this.UpdateAppState(precheckMessage);
                                         }
                                     }));
-                                    this.IsDo = true;
+                                    this.IsCalcDone = true;
                                 }
                             }
                         }
@@ -863,17 +862,17 @@ namespace LORVOTRA
             this.CalcTask.Start();
         }
 
-        private void GetLocalFiels(string path, List<MyFileInfo> localFileList)
+        private void GetLocalFiles(string path, List<MyFileInfo> localFileList)
         {
             string saveDir = this._SaveDir;
             DirectoryInfo directoryInfo = new DirectoryInfo(path);
-            foreach (DirectoryInfo directoryInfo2 in directoryInfo.GetDirectories())
+            foreach (DirectoryInfo subDirectory in directoryInfo.GetDirectories())
             {
-                if (!(directoryInfo2 == null)
-                    && !(directoryInfo2.Name == null)
-                    && !directoryInfo2.Name.Equals(".cache", StringComparison.OrdinalIgnoreCase))
+                if (subDirectory != null
+                    && subDirectory.Name != null
+                    && !subDirectory.Name.Equals(".cache", StringComparison.OrdinalIgnoreCase))
                 {
-                    this.GetLocalFiels(directoryInfo2.FullName, localFileList);
+                    this.GetLocalFiles(subDirectory.FullName, localFileList);
                 }
             }
             foreach (FileInfo fileInfo in directoryInfo.GetFiles())
@@ -971,7 +970,7 @@ namespace LORVOTRA
         private static string TruncateErrorText(string message)
         {
             if (string.IsNullOrEmpty(message)) return message;
-            // Rule: Only limit width for Error messages
+            // Only Error messages are limited in width
             if (!message.StartsWith("Error", StringComparison.OrdinalIgnoreCase)) return message;
 
             int maxChars = 60;
@@ -1034,7 +1033,7 @@ namespace LORVOTRA
             }
         }
 
-        public void UpdateDwonLoadSeepd(string message)
+        public void UpdateDownloadSpeed(string message)
         {
             this.Invoke(new EventHandler(delegate (object e, EventArgs m)
             {
@@ -1106,12 +1105,12 @@ namespace LORVOTRA
                     try
                     {
                         Thread.Sleep(3600000);
-                        string text = string.Empty;
-                        string text2 = string.Empty;
-                        string status = Helper.GetStatus(out text, out text2, Constants.Model, true);
-                        if (!string.IsNullOrEmpty(text2))
+                        string serverDomain = string.Empty;
+                        string errorMessage = string.Empty;
+                        string status = Helper.GetStatus(out serverDomain, out errorMessage, Constants.Mode, true);
+                        if (!string.IsNullOrEmpty(errorMessage))
                         {
-                            LogisTrac.WriteLog("HeartBeat " + text2);
+                            LogisTrac.WriteLog("HeartBeat " + errorMessage);
                         }
                         else if (string.IsNullOrEmpty(status))
                         {
@@ -1152,34 +1151,34 @@ namespace LORVOTRA
             }
             if (this.btnDownload.Enabled)
             {
-                this.DownoadFile();
+                this.DownloadFile();
             }
         }
 
-        private void button2_Click(object sender, EventArgs e)
+        private void btnSetting_Click(object sender, EventArgs e)
         {
             new frmSeting().ShowDialog();
         }
 
         private void frmGwan_Shown(object sender, EventArgs e)
         {
-            if (this._Time == 0)
+            if (this.ShownCount == 0)
             {
                 LogisTrac.WriteLog("Form_Shown Event");
-                this._Time++;
-                if (Constants.Model == RunMode.WindowsInteract)
+                this.ShownCount++;
+                if (Constants.Mode == RunMode.WindowsInteract)
                 {
                     LogisTrac.WriteLog("Connet to server, calc task size");
                     this.Calc();
                     return;
                 }
-                if (Constants.Model == RunMode.WindowsTaskSchedule)
+                if (Constants.Mode == RunMode.WindowsTaskSchedule)
                 {
                     LogisTrac.WriteLog("/quietモード");
                     this.quietRun();
                     return;
                 }
-                if (Constants.Model == RunMode.WindowsService)
+                if (Constants.Mode == RunMode.WindowsService)
                 {
                     LogisTrac.WriteLog("/serviceモード");
                     this.serviceRun();
@@ -1190,7 +1189,7 @@ namespace LORVOTRA
         private void frmGwan_FormClosing(object sender, FormClosingEventArgs e)
         {
             LogisTrac.WriteLog("LORVOTRA 終了");
-            this.IsDo = true;
+            this.IsCalcDone = true;
         }
 
         private bool IsShutdown()
@@ -1200,7 +1199,7 @@ namespace LORVOTRA
 
         private Task CalcTask;
 
-        public int _Time { get; set; }
+        public int ShownCount { get; set; }
 
         public string _SaveDir { get; set; }
 
