@@ -65,15 +65,15 @@ namespace VTSERVICE
             // tick that slips past that second still launches, and only once.
             lastSignalTime = DateTime.Now;
             timer = new System.Timers.Timer(1000);
-            timer.Elapsed += Timer_Click;
+            timer.Elapsed += Timer_Elapsed;
             timer.AutoReset = true;
             timer.Enabled = true;
 
             Log("起動lorvotra");
-            SartApp("/quiet");
+            StartApp("/quiet");
         }
 
-        private void Timer_Click(object sender, ElapsedEventArgs e)
+        private void Timer_Elapsed(object sender, ElapsedEventArgs e)
         {
             var startTime = e.SignalTime.Date + new TimeSpan(iHour, iMinute, iSecond);
             var previousSignalTime = lastSignalTime;
@@ -87,11 +87,11 @@ namespace VTSERVICE
                 // daily start in service mode is not skipped.
                 KillLgwan();
                 System.Threading.Thread.Sleep(200);
-                SartApp("/service");
+                StartApp("/service");
             }
         }
 
-        private void SartApp(string arguments)
+        private void StartApp(string arguments)
         {
             var filepath = GetWindowsServiceInstallPath("LORVOTRA") + "\\LORVOTRA.exe";
             if (File.Exists(filepath))
@@ -162,8 +162,8 @@ namespace VTSERVICE
 
         private static string GetWindowsServiceInstallPath(string ServiceName = "LORVOTRA")
         {
-            var sRegKeyPath1 = @"SYSTEM\CurrentControlSet\Services\" + ServiceName;
-            var rk = Registry.LocalMachine.OpenSubKey(sRegKeyPath1);
+            var regKeyPath = @"SYSTEM\CurrentControlSet\Services\" + ServiceName;
+            var rk = Registry.LocalMachine.OpenSubKey(regKeyPath);
             var appPath = "";
             if (rk != null)
             {
