@@ -3,7 +3,7 @@ using System.IO;
 using System.Threading;
 using Xunit;
 
-/// <summary>Job 1 (the check), job 2 (the file list) and the check's error paths.</summary>
+/// <summary>The check, the file list and the check's error paths.</summary>
 public class CheckTests
 {
     [Fact]

@@ -2,7 +2,7 @@ using System.Diagnostics;
 using System.IO;
 using Xunit;
 
-/// <summary>Jobs 9 to 11: VTSERVICE under mono-service, registered with stubs/sc-create.sh.</summary>
+/// <summary>VTSERVICE under mono-service, registered with stubs/sc-create.sh.</summary>
 public class ServiceTests
 {
     [Fact]

@@ -4,7 +4,7 @@ using System.Threading;
 using System.Xml;
 using Xunit;
 
-/// <summary>Job 4: 設定 opens frmSeting with the saved settings; OK saves what is typed, キャンセル nothing.</summary>
+/// <summary>設定 opens frmSeting with the saved settings; OK saves what is typed, キャンセル nothing.</summary>
 public class SettingsTests
 {
     [Fact]

@@ -4,7 +4,7 @@ using System.IO;
 using Microsoft.CSharp;
 using Xunit;
 
-/// <summary>Jobs 5 to 8: /quiet, /service, the self-update and the log, with nobody at the window.</summary>
+/// <summary>/quiet, /service, the self-update and the log, with nobody at the window.</summary>
 public class UnattendedTests
 {
     [Fact]
